@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Data;
 using WELNEVEL.Framework.Rawe.Core;
 using TranslationData = WELNEVEL.SystemEx.Localization.XamlMarkupExtension.TranslationData;
+using TH = WELNEVEL.NAVIS.Plugins.RoutingPlugin.Localization;
 
 namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 {

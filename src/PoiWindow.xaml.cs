@@ -22,6 +22,8 @@ using NLog;
 using ThinkGeo.MapSuite.Core;
 using ThinkGeo.MapSuite.WpfDesktopEdition;
 using System.Windows.Media.Imaging;
+using TH = WELNEVEL.NAVIS.Plugins.RoutingPlugin.Localization;
+using XamlMarkupExtension = WELNEVEL.SystemEx.Localization.XamlMarkupExtension;
 
 namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 {

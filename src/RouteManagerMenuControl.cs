@@ -6,6 +6,7 @@ using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using WELNEVEL.Framework.Rawe.Core;
+using TH = WELNEVEL.NAVIS.Plugins.RoutingPlugin.Localization;
 
 namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 {
