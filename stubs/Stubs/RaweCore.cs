@@ -1,5 +1,6 @@
 // Stand-in for the host's WELNEVEL.Framework.Rawe.Core library: the plug-in contracts that the
 // host composes through MEF.
+using System;
 using System.ComponentModel.Composition;
 using System.Windows;
 using System.Windows.Media.Imaging;
@@ -74,5 +75,37 @@ namespace WELNEVEL.Framework.Rawe.Core
         {
             get { return instance; }
         }
+    }
+
+    /// <summary>The start class of a plug-in: the host calls Start once it has composed the
+    /// parts and built its ribbon.</summary>
+    public interface IPlugin
+    {
+        void Start();
+    }
+
+    /// <summary>The vessel's position from the host: HasFix is false when the fix is lost.</summary>
+    public class PositionEventArgs : EventArgs
+    {
+        public PositionEventArgs(bool hasFix, double latitude, double longitude)
+        {
+            HasFix = hasFix;
+            Latitude = latitude;
+            Longitude = longitude;
+        }
+
+        public bool HasFix { get; private set; }
+        public double Latitude { get; private set; }
+        public double Longitude { get; private set; }
+    }
+
+    /// <summary>The host's messaging between plug-ins.</summary>
+    public interface IMessagingService
+    {
+        /// <summary>Sends an event, with its arguments, to the other plug-ins.</summary>
+        void SendEvent(string eventName, params object[] args);
+
+        /// <summary>Raised for each position of the vessel, and when the fix is lost.</summary>
+        event EventHandler<PositionEventArgs> PositionReceived;
     }
 }
