@@ -10,15 +10,16 @@ namespace WELNEVEL.NAVIS.NavisDb.DataAccess
         /// <summary>Path of the store file.</summary>
         public static string StorePath { get; set; }
 
+        /// <summary>The saved routes, linked with their route waypoints and waypoints.</summary>
         public IEnumerable<Route> Routes { get { throw new NotImplementedException(); } }
+
+        /// <summary>The saved waypoints that are POIs.</summary>
         public IEnumerable<Waypoint> Pois { get { throw new NotImplementedException(); } }
 
         public void AddRoute(Route route) { throw new NotImplementedException(); }
         public void AddWaypoint(Waypoint waypoint) { throw new NotImplementedException(); }
-        public void AddRouteWaypoint(RouteWaypoint routeWaypoint) { throw new NotImplementedException(); }
         public void DeleteRoute(Route route) { throw new NotImplementedException(); }
         public void DeleteWaypoint(Waypoint waypoint) { throw new NotImplementedException(); }
-        public void DeleteRouteWaypoint(RouteWaypoint routeWaypoint) { throw new NotImplementedException(); }
         public void SaveChanges() { throw new NotImplementedException(); }
         public Route FindRouteById(int id) { throw new NotImplementedException(); }
         public bool RouteNameExists(string name) { throw new NotImplementedException(); }
