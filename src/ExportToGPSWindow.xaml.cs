@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
-using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -121,8 +120,7 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
                 exportToGpx(file);
 
                 // gpsbabel -w|-r -i gpx -f <file> -o garmin|magellan[,options] -F <port>
-                string arguments = dataOption + " -i gpx -f " + Quote(file)
-                    + " -o " + Quote(OutputFormat()) + " -F " + Quote(portBox.Text.Trim());
+                string arguments = dataOption + " -i gpx -f \"" + file + "\" -o \"" + OutputFormat() + "\" -F \"" + portBox.Text.Trim() + "\"";
                 var startInfo = new ProcessStartInfo("gpsbabel", arguments)
                 {
                     UseShellExecute = false,
@@ -145,7 +143,7 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
             finally
             {
                 Mouse.OverrideCursor = null;
-                try { File.Delete(file); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+                File.Delete(file);
             }
 
             if (error != null)
@@ -156,26 +154,6 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
             }
             // Closes the dialog.
             DialogResult = true;
-        }
-
-        // Quotes one argument for the Windows command line (backslashes doubled before a quote).
-        private static string Quote(string argument)
-        {
-            var sb = new StringBuilder("\"");
-            int backslashes = 0;
-            foreach (char c in argument)
-            {
-                if (c == '\\')
-                {
-                    backslashes++;
-                    continue;
-                }
-                sb.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
-                backslashes = 0;
-                sb.Append(c);
-            }
-            sb.Append('\\', backslashes * 2);
-            return sb.Append('"').ToString();
         }
     }
 }
