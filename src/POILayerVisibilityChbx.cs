@@ -1,5 +1,6 @@
 using Microsoft.Windows.Controls.Ribbon;
 using System.Windows;
+using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using WELNEVEL.Framework.Rawe.Core;
 using TranslationData = WELNEVEL.SystemEx.Localization.XamlMarkupExtension.TranslationData;
@@ -13,6 +14,9 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
     /// </summary>
     public class POILayerVisibilityChbx : MenuControl
     {
+        [System.ComponentModel.Composition.Import]
+        PoiWindow PoiWindow { get; set; }
+
         protected override MenuControlRegistration GetRegistration()
         {
             return new MenuControlRegistration
@@ -36,6 +40,8 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
             {
                 Source = new TranslationData("t_poi_visibility_in_map", typeof(TH))
             });
+            chbx.SetBinding(ToggleButton.IsCheckedProperty, new Binding("IsPoiLayerVisible") { Source = PoiWindow, Mode = BindingMode.TwoWay });
+            chbx.Command = PoiWindow.SetVisibilityCommand;
             return chbx;
         }
     }

@@ -24,6 +24,9 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
         public RibbonMenuItem ExportSelected { get; private set; }
         public RibbonMenuItem ExportToGPS { get; private set; }
 
+        [System.ComponentModel.Composition.Import]
+        PoiWindow PoiWindow { get; set; }
+
         protected override MenuControlRegistration GetRegistration()
         {
             // The second path segment matches the Name that ImportExportGroup gives its
@@ -83,6 +86,9 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
                 Source = new SystemEx.Localization.XamlMarkupExtension.TranslationData("t_export_poi_to_gps", typeof(TH))
             });
             // Items appear in the order they are added: all, selected, then GPS.
+            ExportAll.Command = PoiWindow.ExportAllPoiCommand;
+            ExportSelected.Command = PoiWindow.ExportSelectedPoiCommand;
+            ExportToGPS.Command = PoiWindow.ExportSelectedPoiToGPSCommand;
             btn.Items.Add(ExportAll);
             btn.Items.Add(ExportSelected);
             btn.Items.Add(ExportToGPS);
