@@ -57,7 +57,7 @@ namespace WELNEVEL.NAVIS.Commons
         }
     }
 
-    /// <summary>The marker image of a waypoint type (blank placeholder icons of this stand-in).</summary>
+    /// <summary>The marker image of a waypoint type (plain grey placeholder icons of this stand-in, so that markers can be seen and clicked).</summary>
     public class WaypointImageConverter : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
