@@ -62,7 +62,8 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
         /// <summary>Snapshot (position and id) of the waypoint taken on mouse down.</summary>
         public Waypoint DraggingWaypoint { get; set; }
 
-        public NavisDAO Dao { get; private set; }
+        /// <summary>The unit of work over the store; it reads the store on first use.</summary>
+        public NavisDAO Dao { get; private set; } = new NavisDAO();
 
         /// <summary>True until a position has come from the host.</summary>
         public bool IsGpsError { get; set; } = true;
@@ -91,7 +92,7 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
         {
             if (fullRefresh)
             {
-                Dao?.Dispose();
+                Dao.Dispose();
                 Dao = new NavisDAO();
                 HandledRoutes = new ObservableCollection<Route>(Dao.Routes);
                 PropertyChanged.Raise(() => HandledRoutes);

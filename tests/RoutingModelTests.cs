@@ -22,7 +22,7 @@ public class RoutingModelTests : IDisposable
     {
         Directory.CreateDirectory(dir);
         NavisDAO.StorePath = Path.Combine(dir, "store.xml");
-        m.Init(true);
+        m.Init(false);
     }
 
     public void Dispose()
