@@ -5,7 +5,10 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using ThinkGeo.MapSuite.Core;
 using ThinkGeo.MapSuite.WpfDesktopEdition;
@@ -101,6 +104,46 @@ namespace WELNEVEL.MapSuiteEx
 
         public static readonly DependencyProperty PositionOriginProperty = DependencyProperty.RegisterAttached("PositionOrigin",
             typeof(PositionOrigin), typeof(MapCanvas), new FrameworkPropertyMetadata(PositionOrigin.Center, FrameworkPropertyMetadataOptions.AffectsParentArrange));
+
+        public MapCanvas(WpfMap map, int mapSrs)
+        {
+            Map = map;
+            MapSRS = mapSrs;
+            map.CurrentExtentChanged += (s, e) => InvalidateArrange();
+        }
+
+        /// <summary>The map whose transform places the children; it lies under this canvas, same size and origin.</summary>
+        public WpfMap Map { get; private set; }
+
+        /// <summary>EPSG code of the map's world coordinates.</summary>
+        public int MapSRS { get; private set; }
+
+        /// <summary>Spreads each MapLine over the whole canvas and puts every other child with its
+        /// PositionOrigin at its Position.</summary>
+        protected override Size ArrangeOverride(Size arrangeSize)
+        {
+            foreach (UIElement child in InternalChildren)
+            {
+                var line = child as MapLine;
+                if (line != null)
+                {
+                    var srs = line.SRS == 0 ? MapSRS : line.SRS;
+                    line.SetScreenEnds(ToScreen(new TPointShape(line.X1, line.Y1, srs)), ToScreen(new TPointShape(line.X2, line.Y2, srs)));
+                    line.Arrange(new Rect(arrangeSize));
+                    continue;
+                }
+                var p = ToScreen((TPointShape)child.GetValue(PositionProperty));
+                var size = child.DesiredSize;
+                var top = (PositionOrigin)child.GetValue(PositionOriginProperty) == PositionOrigin.Center ? p.Y - size.Height / 2 : p.Y - size.Height;
+                child.Arrange(new Rect(new Point(p.X - size.Width / 2, top), size));
+            }
+            return arrangeSize;
+        }
+
+        Point ToScreen(TPointShape point)
+        {
+            return Map.ToScreenCoordinate(point.Project(MapSRS));
+        }
     }
 
     /// <summary>A line between two world points given in SRS.</summary>
@@ -135,13 +178,19 @@ namespace WELNEVEL.MapSuiteEx
         /// <summary>EPSG code of X1..Y2; the map's own SRS when not set.</summary>
         public int SRS { get; set; }
 
-        /// <summary>The ends on screen, set by the overlay canvas.</summary>
-        internal Point ScreenStart { get; set; }
-        internal Point ScreenEnd { get; set; }
+        /// <summary>One geometry, changed in place: the drawing follows it without a new measure.</summary>
+        readonly LineGeometry geometry = new LineGeometry();
+
+        /// <summary>Sets the ends on screen; called by the overlay canvas.</summary>
+        internal void SetScreenEnds(Point start, Point end)
+        {
+            geometry.StartPoint = start;
+            geometry.EndPoint = end;
+        }
 
         protected override Geometry DefiningGeometry
         {
-            get { return new LineGeometry(ScreenStart, ScreenEnd); }
+            get { return geometry; }
         }
     }
 
@@ -156,13 +205,40 @@ namespace WELNEVEL.MapSuiteEx
             get { return (bool)GetValue(IsDraggingEnabledProperty); }
             set { SetValue(IsDraggingEnabledProperty, value); }
         }
+
+        /// <summary>Starts a drag; handled, so that the map does not take the click.</summary>
+        protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonDown(e);
+            if (IsDraggingEnabled)
+                e.Handled = CaptureMouse();
+        }
+
+        /// <summary>While dragging, puts the Position under the mouse; its binding writes it back.</summary>
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            base.OnMouseMove(e);
+            if (IsMouseCaptured)
+            {
+                var canvas = (MapCanvas)Parent;
+                var world = canvas.Map.ToWorldCoordinate(e.GetPosition(canvas.Map));
+                SetCurrentValue(MapCanvas.PositionProperty, new TPointShape(world, canvas.MapSRS));
+            }
+        }
+
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonUp(e);
+            ReleaseMouseCapture();
+        }
     }
 
     /// <summary>The marker of a waypoint.</summary>
     public class WaypointElement : DraggableContainer
     {
         public static readonly DependencyProperty IsSelectedProperty = DependencyProperty.Register("IsSelected",
-            typeof(bool), typeof(WaypointElement), new FrameworkPropertyMetadata(false));
+            typeof(bool), typeof(WaypointElement), new FrameworkPropertyMetadata(false,
+                (d, e) => ((WaypointElement)d).Effect = (bool)e.NewValue ? new DropShadowEffect { Color = Colors.Yellow, ShadowDepth = 0, BlurRadius = 12 } : null));
 
         public WaypointElement()
         {
@@ -175,6 +251,7 @@ namespace WELNEVEL.MapSuiteEx
         /// <summary>Blinks the marker to draw the eye to it.</summary>
         public void Flash()
         {
+            BeginAnimation(OpacityProperty, new DoubleAnimation(1, 0, TimeSpan.FromSeconds(0.2)) { AutoReverse = true, RepeatBehavior = new RepeatBehavior(3), FillBehavior = FillBehavior.Stop });
         }
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for the third-party map library (ThinkGeo Map Suite, WPF desktop edition): the shapes
 // and the map control that the host's map view is built on. Called members only.
+using System;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -42,7 +43,19 @@ namespace ThinkGeo.MapSuite.WpfDesktopEdition
     /// coordinates over CurrentExtent.</summary>
     public class WpfMap : Canvas
     {
-        public RectangleShape CurrentExtent { get; set; }
+        RectangleShape currentExtent;
+
+        public event EventHandler CurrentExtentChanged;
+
+        public RectangleShape CurrentExtent
+        {
+            get { return currentExtent; }
+            set
+            {
+                currentExtent = value;
+                CurrentExtentChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
 
         public PointShape ToWorldCoordinate(Point screen)
         {
