@@ -14,8 +14,6 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
         [Import]
         RoutesManagerWindow _routesManagerWindow;
         [Import]
-        PoiWindow _poiWindow;
-        [Import]
         RoutingModel _routingModel;
         [Import]
         IMessagingService _messagingService;
