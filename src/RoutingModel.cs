@@ -172,11 +172,10 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
         /// <summary>
         /// Puts the waypoint at index (0-based); those at or after it move one on. A POI that
         /// joins becomes Attached, a waypoint in more than one route waypoint shared.
+        /// A new waypoint is stored with its route: Dao saves the routes' waypoints.
         /// </summary>
         public RouteWaypoint InsertWaypoint(Route route, Waypoint waypoint, int index)
         {
-            if (waypoint.WaypointId == 0 && waypoint.RouteWaypoints.Count == 0)
-                Dao.AddWaypoint(waypoint);
             foreach (var other in route.RouteWaypoints.Where(rw => rw.IndexInRoute >= index))
                 other.IndexInRoute++;
 
@@ -255,7 +254,6 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
                     waypoint.RouteWaypoints.Remove(rw);
                     rw.Waypoint = copy;
                     copy.RouteWaypoints.Add(rw);
-                    Dao.AddWaypoint(copy);
                 }
             }
             CanReloadDb = true;
