@@ -89,6 +89,7 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
             ExportAll.Command = PoiWindow.ExportAllPoiCommand;
             ExportSelected.Command = PoiWindow.ExportSelectedPoiCommand;
             ExportToGPS.Command = PoiWindow.ExportSelectedPoiToGPSCommand;
+            btn.Command = PoiWindow.ExportSelectedPoiCommand;
             btn.Items.Add(ExportAll);
             btn.Items.Add(ExportSelected);
             btn.Items.Add(ExportToGPS);

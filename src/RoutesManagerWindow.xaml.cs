@@ -85,6 +85,7 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 		MapLine _redLine;
 		bool _isEditAcquired;
 		MenuItem _addRouteMapViewMenuItem;
+		MenuItem _addWaypointMapViewMenuItem;
 		#endregion
 
 		#region MEF imports
@@ -220,6 +221,7 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 					
 					_mapView.GraphicsOverlay.OverlayCanvas.Children.Remove(_redLine);
 					_mapView.RemoveContextMenuItem(_addRouteMapViewMenuItem);
+					_mapView.RemoveContextMenuItem(_addWaypointMapViewMenuItem);
 					_mapView.MapControl.MouseLeftButtonDown -= mapControl_MouseLeftButtonDown;
 					_mapView.MapControl.MouseMove -= mapControl_MouseMove;
 					_mapView.MapControl.MouseDoubleClick -= mapControl_MouseDoubleClick;
@@ -611,6 +613,12 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 					};
 
 					_mapView.AddContextMenuItem(_addRouteMapViewMenuItem);
+					_addWaypointMapViewMenuItem = new MenuItem
+					{
+						Header = Localization.Localise("c_def_addwpt"),
+						Command = AddWaypointMapCommand
+					};
+					_mapView.AddContextMenuItem(_addWaypointMapViewMenuItem);
 					// The rubber-band line sits at Z-index -2, below the connect lines at -1.
 					_redLine = new MapLine();
 					_redLine.Visibility = Visibility.Hidden;

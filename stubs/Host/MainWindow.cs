@@ -20,26 +20,21 @@ namespace Host
     {
         public const string Contract = "cz.welnevel.navis.MainWindowContract";
 
-        readonly IControlManager controlManager;
         readonly RibbonTab[] tabs =
         {
             new RibbonTab { Name = "PlanningTab", Header = "Planning" },
             new RibbonTab { Name = "SailingTab", Header = "Sailing" }
         };
-        /// <summary>The host's buttons that show and hide the plug-in windows.</summary>
-        readonly RibbonGroup windowsGroup = new RibbonGroup { Name = "WindowsGroup", Header = "Windows" };
         /// <summary>The side area: one row for each visible pane.</summary>
         readonly UniformGrid panes = new UniformGrid { Columns = 1 };
         readonly DockPanel content;
 
         [ImportingConstructor]
-        public MainWindow(IMapView mapView, IControlManager controlManager)
+        public MainWindow(IMapView mapView)
         {
-            this.controlManager = controlManager;
             Title = GeneralProperties.Instance.MainWindowTitle;
             Width = 1280;
             Height = 800;
-            tabs[0].Items.Add(windowsGroup);
             tabs[1].Items.Add(new RibbonGroup { Name = "MapLayersVisibilityGroup", Header = "Map layers" });
             var ribbon = new Ribbon { Items = { tabs[0], tabs[1] } };
             DockPanel.SetDock(ribbon, Dock.Top);
@@ -76,7 +71,7 @@ namespace Host
             }
         }
 
-        /// <summary>Adds a pane that shows the window while IsWindowVisible, and a button that toggles it.</summary>
+        /// <summary>Adds a pane that shows the window while IsWindowVisible; the plug-in's ribbon buttons toggle it.</summary>
         public void AddPane(IPluginWindow window)
         {
             var title = new Binding("Title") { Source = window };
@@ -84,11 +79,6 @@ namespace Host
             pane.SetBinding(HeaderedContentControl.HeaderProperty, title);
             pane.SetBinding(VisibilityProperty, new Binding("IsWindowVisible") { Source = window, Converter = new BooleanToVisibilityConverter() });
             panes.Children.Add(pane);
-
-            var button = new RibbonButton();
-            button.SetBinding(RibbonButton.LabelProperty, title);
-            button.Click += (s, e) => controlManager.ChangeWindowVisibility(window, false);
-            windowsGroup.Items.Add(button);
         }
     }
 }
