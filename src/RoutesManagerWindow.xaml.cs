@@ -1466,7 +1466,12 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 		{
 			try
 			{
+				// The refresh clears only the markers of the waypoints that remain, so the dropped
+				// copy's marker is taken off here. A POI keeps its marker, as in RemoveRouteElements.
+				var copy = route.GetLastRouteWpt().Waypoint;
 				RoutingModel.MakeClosedRouteOpen(route);
+				if (!copy.IsPoi)
+					RemoveWaypointElement(copy, _mapView.GraphicsOverlay.OverlayCanvas);
 				RefreshRouteElements(route);
 			}
 			catch (Exception ex)

@@ -16,6 +16,10 @@ namespace Host
     [Export(typeof(IMapView))]
     public class MapView : IMapView
     {
+        /// <summary>The least width and height, in metres, that ZoomTo shows, so that an extent of no
+        /// width or height gets a small size around its centre.</summary>
+        const double MinExtentSize = 1000;
+
         string editSession;
         Point panStart;
 
@@ -35,7 +39,7 @@ namespace Host
 
             map.MouseLeftButtonDown += (s, e) =>
             {
-                if (MapControl.MapAction != MapActionType.Pan)
+                if (MapControl.MapAction != MapActionType.Pan && MapControl.MapAction != MapActionType.Normal)
                     return;
                 panStart = e.GetPosition(map);
                 map.CaptureMouse();
@@ -68,7 +72,16 @@ namespace Host
                 editSession = null;
                 EditReleased?.Invoke(this, new EditReleasedEventArgs(id));
             };
-            MapControl.ContextMenuOpening += (s, e) => ContextMenuPosition = Mouse.GetPosition(map);
+            // The host's map toolbar switches between panning and selecting (Normal); here an item
+            // of the map's menu does, ticked while the map selects. A drag on the bare map pans in both.
+            var select = new MenuItem { Header = "Select on the map" };
+            select.Click += (s, e) => SetMapMode(MapControl.MapAction == MapActionType.Normal ? MapActionType.Pan : MapActionType.Normal);
+            MapControl.ContextMenu.Items.Add(select);
+            MapControl.ContextMenuOpening += (s, e) =>
+            {
+                ContextMenuPosition = Mouse.GetPosition(map);
+                select.IsChecked = MapControl.MapAction == MapActionType.Normal;
+            };
         }
 
         public MapViewControl MapControl { get; private set; }
@@ -113,10 +126,21 @@ namespace Host
             MapControl.Map.CurrentExtent = new RectangleShape(c.X - halfWidth, c.Y + halfHeight, c.X + halfWidth, c.Y - halfHeight);
         }
 
-        /// <summary>Shows the extent over the whole map; the stand-in does not animate.</summary>
+        /// <summary>Shows the whole extent, widened about its centre to the map's width-to-height
+        /// ratio so that it is not distorted; the stand-in does not animate.</summary>
         public void ZoomTo(RectangleShape extent, bool animate)
         {
-            MapControl.Map.CurrentExtent = extent;
+            var ul = extent.UpperLeftPoint;
+            var lr = extent.LowerRightPoint;
+            var width = Math.Max(lr.X - ul.X, MinExtentSize);
+            var height = Math.Max(ul.Y - lr.Y, MinExtentSize);
+            var ratio = MapControl.Map.ActualWidth / MapControl.Map.ActualHeight;
+            if (width / height < ratio)
+                width = height * ratio;
+            else
+                height = width / ratio;
+            double x = (ul.X + lr.X) / 2, y = (ul.Y + lr.Y) / 2;
+            MapControl.Map.CurrentExtent = new RectangleShape(x - width / 2, y + height / 2, x + width / 2, y - height / 2);
         }
 
         public bool AcquireEdit(string editSessionId)

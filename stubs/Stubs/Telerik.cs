@@ -78,9 +78,11 @@ namespace Telerik.Windows.Controls
     {
         readonly GridViewColumnCollection columns;
 
+        /// <summary>No blank new-item row: the grid lists only its items, as the real grid does.</summary>
         public RadGridView()
         {
             columns = new GridViewColumnCollection(base.Columns);
+            CanUserAddRows = false;
         }
 
         public new GridViewColumnCollection Columns

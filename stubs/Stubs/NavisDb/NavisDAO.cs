@@ -235,10 +235,11 @@ namespace WELNEVEL.NAVIS.NavisDb.DataAccess
             root.Add(new XElement(table, new XAttribute("id", id), values));
         }
 
+        /// <summary>The saved names; a missing or empty name is no name, so it clashes with none.</summary>
         static HashSet<string> SavedNames(string table, Func<XElement, bool> filter)
         {
             lock (fileLock)
-                return new HashSet<string>(Rows(ReadStore().Root, table).Where(filter).Select(r => (string)r.Attribute("name")));
+                return new HashSet<string>(Rows(ReadStore().Root, table).Where(filter).Select(r => (string)r.Attribute("name")).Where(n => !string.IsNullOrEmpty(n)));
         }
 
         static string UniqueName(string name, HashSet<string> names)
