@@ -13,34 +13,43 @@ using TH = WELNEVEL.NAVIS.Plugins.RoutingPlugin.Localization;
 namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 {
     /// <summary>
-    /// A ribbon button, added at the end of the group that Path names, that runs one command of a
-    /// plug-in window. Label and tooltip bind to TranslationData as in ExportPoiMenuBtn; with no
-    /// tooltip key there is no tooltip, with no icon the label shows alone. MEF makes one instance
-    /// per class, so each button is a subclass that imports its window.
+    /// A ribbon button, added at the end of the group that Path names, that runs one command of the
+    /// plug-in window TWindow. Label and tooltip bind to TranslationData as in ExportPoiMenuBtn; with
+    /// no tooltip key there is no tooltip, with no icon the label shows alone. MEF makes one instance
+    /// per class, so each button is a subclass; the window comes through this class's [Import].
     /// </summary>
-    public abstract class CommandMenuButton : MenuControl
+    public abstract class CommandMenuButton<TWindow> : MenuControl
     {
         protected const string RouteGroupPath = "PlanningTab/RouteManagerGroup";
         protected const string PoiGroupPath = "PlanningTab/PoiManagerGroup";
         protected const string ImportExportGroupPath = "PlanningTab/ImportExportGroup";
 
         readonly string path;
+        readonly Func<TWindow, ICommand> command;
 
-        protected CommandMenuButton(string path, string captionKey, string toolTipKey, string icon = null)
+        /// <param name="icon">Pack URI of the small icon, or null.</param>
+        /// <param name="command">Picks the window's command.</param>
+        protected CommandMenuButton(string path, string captionKey, string toolTipKey, string icon, Func<TWindow, ICommand> command)
         {
             this.path = path;
+            this.command = command;
             CaptionKey = captionKey;
             ToolTipKey = toolTipKey;
             Icon = icon;
         }
 
+        [Import]
+        protected TWindow Window { get; set; }
+
         protected string CaptionKey { get; private set; }
         protected string ToolTipKey { get; private set; }
-        /// <summary>Pack URI of the small icon, or null.</summary>
         protected string Icon { get; private set; }
 
-        /// <summary>Read when the control is built, after MEF has set the imports.</summary>
-        protected abstract ICommand Command { get; }
+        /// <summary>Read when the control is built, after MEF has set the window.</summary>
+        protected ICommand Command
+        {
+            get { return command(Window); }
+        }
 
         protected override MenuControlRegistration GetRegistration()
         {
@@ -73,206 +82,116 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
         }
     }
 
-    public class RoutesWindowBtn : CommandMenuButton
+    public class RoutesWindowBtn : CommandMenuButton<RoutesManagerWindow>
     {
-        [Import]
-        RoutesManagerWindow RoutesManagerWindow { get; set; }
-
-        public RoutesWindowBtn() : base(RouteGroupPath, "c_routes_window", "t_routes_window") { }
-
-        protected override ICommand Command { get { return RoutesManagerWindow.ToggleWindowVisibleCommand; } }
+        public RoutesWindowBtn() : base(RouteGroupPath, "c_routes_window", "t_routes_window", null, w => w.ToggleWindowVisibleCommand) { }
     }
 
-    public class AddWaypointOnMapCenterBtn : CommandMenuButton
+    public class AddWaypointOnMapCenterBtn : CommandMenuButton<RoutesManagerWindow>
     {
-        [Import]
-        RoutesManagerWindow RoutesManagerWindow { get; set; }
-
-        public AddWaypointOnMapCenterBtn() : base(RouteGroupPath, "c_def_addwpt", null) { }
-
-        protected override ICommand Command { get { return RoutesManagerWindow.AddWaypointOnMapCenterCommand; } }
+        public AddWaypointOnMapCenterBtn() : base(RouteGroupPath, "c_def_addwpt", null, null, w => w.AddWaypointOnMapCenterCommand) { }
     }
 
-    public class DuplicateRouteBtn : CommandMenuButton
+    public class DuplicateRouteBtn : CommandMenuButton<RoutesManagerWindow>
     {
-        [Import]
-        RoutesManagerWindow RoutesManagerWindow { get; set; }
-
-        public DuplicateRouteBtn() : base(RouteGroupPath, "c_duplic_route", "t_duplic_route") { }
-
-        protected override ICommand Command { get { return RoutesManagerWindow.DuplicateRouteCommand; } }
+        public DuplicateRouteBtn() : base(RouteGroupPath, "c_duplic_route", "t_duplic_route", null, w => w.DuplicateRouteCommand) { }
     }
 
-    public class RemoveRouteBtn : CommandMenuButton
+    public class RemoveRouteBtn : CommandMenuButton<RoutesManagerWindow>
     {
-        [Import]
-        RoutesManagerWindow RoutesManagerWindow { get; set; }
-
-        public RemoveRouteBtn() : base(RouteGroupPath, "c_remove_route", "t_remove_route", "/RoutingPlugin;component/icons/remove-route_16px.png") { }
-
-        protected override ICommand Command { get { return RoutesManagerWindow.RemoveSelectedRouteCommand; } }
+        public RemoveRouteBtn() : base(RouteGroupPath, "c_remove_route", "t_remove_route", "/RoutingPlugin;component/icons/remove-route_16px.png", w => w.RemoveSelectedRouteCommand) { }
     }
 
-    public class RouteVisibilityBtn : CommandMenuButton
+    public class RouteVisibilityBtn : CommandMenuButton<RoutesManagerWindow>
     {
-        [Import]
-        RoutesManagerWindow RoutesManagerWindow { get; set; }
-
-        public RouteVisibilityBtn() : base(RouteGroupPath, "c_route_toggle_visibility", null) { }
-
-        protected override ICommand Command { get { return RoutesManagerWindow.SelRouteVisibleCommand; } }
+        public RouteVisibilityBtn() : base(RouteGroupPath, "c_route_toggle_visibility", null, null, w => w.SelRouteVisibleCommand) { }
     }
 
-    public class ZoomToRouteBtn : CommandMenuButton
+    public class ZoomToRouteBtn : CommandMenuButton<RoutesManagerWindow>
     {
-        [Import]
-        RoutesManagerWindow RoutesManagerWindow { get; set; }
-
-        public ZoomToRouteBtn() : base(RouteGroupPath, "c_zoom_to_route", "t_zoom_to_route") { }
-
-        protected override ICommand Command { get { return RoutesManagerWindow.ZoomToSelectedRouteCommand; } }
+        public ZoomToRouteBtn() : base(RouteGroupPath, "c_zoom_to_route", "t_zoom_to_route", null, w => w.ZoomToSelectedRouteCommand) { }
     }
 
     /// <summary>Centres the map on the route waypoint that is current in the routes window.</summary>
-    public class CenterToWptBtn : CommandMenuButton
+    public class CenterToWptBtn : CommandMenuButton<RoutesManagerWindow>
     {
-        [Import]
-        RoutesManagerWindow RoutesManagerWindow { get; set; }
-
-        public CenterToWptBtn() : base(RouteGroupPath, "c_zoom_to_wpt", "t_zoom_to_wpt") { }
-
-        protected override ICommand Command { get { return RoutesManagerWindow.CenterToWptCommand; } }
+        public CenterToWptBtn() : base(RouteGroupPath, "c_zoom_to_wpt", "t_zoom_to_wpt", null, w => w.CenterToWptCommand) { }
 
         protected override FrameworkElement GetRegistrationControl()
         {
             var btn = base.GetRegistrationControl();
-            btn.SetBinding(RibbonButton.CommandParameterProperty, new Binding("RoutingModel.CurrentRouteWaypoint") { Source = RoutesManagerWindow });
+            btn.SetBinding(RibbonButton.CommandParameterProperty, new Binding("RoutingModel.CurrentRouteWaypoint") { Source = Window });
             return btn;
         }
     }
 
-    public class NavigateToRouteBtn : CommandMenuButton
+    public class NavigateToRouteBtn : CommandMenuButton<RoutesManagerWindow>
     {
-        [Import]
-        RoutesManagerWindow RoutesManagerWindow { get; set; }
-
-        public NavigateToRouteBtn() : base(RouteGroupPath, "c_activate_route", "t_activate_route", "/NavigationPlugin;component/icons/start-route_16px.png") { }
-
-        protected override ICommand Command { get { return RoutesManagerWindow.NavigateToSelectedRouteCommand; } }
+        public NavigateToRouteBtn() : base(RouteGroupPath, "c_activate_route", "t_activate_route", "/NavigationPlugin;component/icons/start-route_16px.png", w => w.NavigateToSelectedRouteCommand) { }
     }
 
-    public class UndoEditBtn : CommandMenuButton
+    public class UndoEditBtn : CommandMenuButton<RoutesManagerWindow>
     {
-        [Import]
-        RoutesManagerWindow RoutesManagerWindow { get; set; }
-
-        public UndoEditBtn() : base(RouteGroupPath, "H_UNDO_POINT_MOVE", "TT_UNDO_POINT_MOVE") { }
-
-        protected override ICommand Command { get { return RoutesManagerWindow.UndoEditCommand; } }
+        public UndoEditBtn() : base(RouteGroupPath, "H_UNDO_POINT_MOVE", "TT_UNDO_POINT_MOVE", null, w => w.UndoEditCommand) { }
     }
 
-    public class SaveEditBtn : CommandMenuButton
+    public class SaveEditBtn : CommandMenuButton<RoutesManagerWindow>
     {
-        [Import]
-        RoutesManagerWindow RoutesManagerWindow { get; set; }
-
-        public SaveEditBtn() : base(RouteGroupPath, "H_SAVE_CHANGES", "TT_SAVE_CHANGES") { }
-
-        protected override ICommand Command { get { return RoutesManagerWindow.SaveEditCommand; } }
+        public SaveEditBtn() : base(RouteGroupPath, "H_SAVE_CHANGES", "TT_SAVE_CHANGES", null, w => w.SaveEditCommand) { }
     }
 
-    public class PoiWindowBtn : CommandMenuButton
+    public class PoiWindowBtn : CommandMenuButton<PoiWindow>
     {
-        [Import]
-        PoiWindow PoiWindow { get; set; }
-
-        public PoiWindowBtn() : base(PoiGroupPath, "c_poi_window", "t_poi_window") { }
-
-        protected override ICommand Command { get { return PoiWindow.ToggleWindowVisibleCommand; } }
+        public PoiWindowBtn() : base(PoiGroupPath, "c_poi_window", "t_poi_window", null, w => w.ToggleWindowVisibleCommand) { }
     }
 
-    public class AddPoiBtn : CommandMenuButton
+    public class AddPoiBtn : CommandMenuButton<PoiWindow>
     {
-        [Import]
-        PoiWindow PoiWindow { get; set; }
-
-        public AddPoiBtn() : base(PoiGroupPath, "c_add_new_poi", "t_add_new_poi", "/RoutingPlugin;component/icons/add-poi_16px.png") { }
-
-        protected override ICommand Command { get { return PoiWindow.AddNewPoiCommand; } }
+        public AddPoiBtn() : base(PoiGroupPath, "c_add_new_poi", "t_add_new_poi", "/RoutingPlugin;component/icons/add-poi_16px.png", w => w.AddNewPoiCommand) { }
     }
 
-    public class AddPoiByCurrentPositionBtn : CommandMenuButton
+    public class AddPoiByCurrentPositionBtn : CommandMenuButton<PoiWindow>
     {
-        [Import]
-        PoiWindow PoiWindow { get; set; }
-
-        public AddPoiByCurrentPositionBtn() : base(PoiGroupPath, "c_add_new_poi_by_current_position", "t_add_new_poi_by_current_position") { }
-
-        protected override ICommand Command { get { return PoiWindow.AddNewPoiByCurrentPositionCommand; } }
+        public AddPoiByCurrentPositionBtn() : base(PoiGroupPath, "c_add_new_poi_by_current_position", "t_add_new_poi_by_current_position", null, w => w.AddNewPoiByCurrentPositionCommand) { }
     }
 
-    public class RemovePoiBtn : CommandMenuButton
+    public class RemovePoiBtn : CommandMenuButton<PoiWindow>
     {
-        [Import]
-        PoiWindow PoiWindow { get; set; }
-
-        public RemovePoiBtn() : base(PoiGroupPath, "c_remove_poi", "t_remove_poi", "/RoutingPlugin;component/icons/remove-poi_16px.png") { }
-
-        protected override ICommand Command { get { return PoiWindow.RemoveSelectedPoiCommand; } }
+        public RemovePoiBtn() : base(PoiGroupPath, "c_remove_poi", "t_remove_poi", "/RoutingPlugin;component/icons/remove-poi_16px.png", w => w.RemoveSelectedPoiCommand) { }
     }
 
-    public class CenterAtPoiBtn : CommandMenuButton
+    public class CenterAtPoiBtn : CommandMenuButton<PoiWindow>
     {
-        [Import]
-        PoiWindow PoiWindow { get; set; }
-
-        public CenterAtPoiBtn() : base(PoiGroupPath, "c_zoom_to_poi", "t_zoom_to_poi") { }
-
-        protected override ICommand Command { get { return PoiWindow.CenterAtSelectedPoiCommand; } }
+        public CenterAtPoiBtn() : base(PoiGroupPath, "c_zoom_to_poi", "t_zoom_to_poi", null, w => w.CenterAtSelectedPoiCommand) { }
     }
 
-    public class ImportRouteBtn : CommandMenuButton
+    public class ImportRouteBtn : CommandMenuButton<RoutesManagerWindow>
     {
-        [Import]
-        RoutesManagerWindow RoutesManagerWindow { get; set; }
-
-        public ImportRouteBtn() : base(ImportExportGroupPath, "c_import_route", "t_import_route") { }
-
-        protected override ICommand Command { get { return RoutesManagerWindow.ImportRouteCommand; } }
+        public ImportRouteBtn() : base(ImportExportGroupPath, "c_import_route", "t_import_route", null, w => w.ImportRouteCommand) { }
     }
 
-    public class ImportPoiBtn : CommandMenuButton
+    public class ImportPoiBtn : CommandMenuButton<PoiWindow>
     {
-        [Import]
-        PoiWindow PoiWindow { get; set; }
-
-        public ImportPoiBtn() : base(ImportExportGroupPath, "c_import_poi", "t_import_poi") { }
-
-        protected override ICommand Command { get { return PoiWindow.ImportPoiCommand; } }
+        public ImportPoiBtn() : base(ImportExportGroupPath, "c_import_poi", "t_import_poi", null, w => w.ImportPoiCommand) { }
     }
 
     /// <summary>
     /// The twin of ExportPoiMenuBtn for routes: the face exports the selected routes, and its items
     /// export all routes, the selected ones, or the selected ones to a GPS receiver.
     /// </summary>
-    public class ExportRouteMenuBtn : CommandMenuButton
+    public class ExportRouteMenuBtn : CommandMenuButton<RoutesManagerWindow>
     {
-        [Import]
-        RoutesManagerWindow RoutesManagerWindow { get; set; }
-
-        public ExportRouteMenuBtn() : base(ImportExportGroupPath, "c_export_route", "t_export_route", "/RoutingPlugin;component/icons/export-route_16px.png") { }
-
-        protected override ICommand Command { get { return RoutesManagerWindow.ExportSelectedRoutesCommand; } }
+        public ExportRouteMenuBtn() : base(ImportExportGroupPath, "c_export_route", "t_export_route", "/RoutingPlugin;component/icons/export-route_16px.png", w => w.ExportSelectedRoutesCommand) { }
 
         protected override FrameworkElement GetRegistrationControl()
         {
             var btn = Translate(new RibbonSplitButton() { Command = Command, SmallImageSource = Image(Icon) },
                 RibbonSplitButton.LabelProperty, CaptionKey, ToolTipKey);
-            btn.Items.Add(Translate(new RibbonMenuItem() { Command = RoutesManagerWindow.ExportAllRoutesCommand },
+            btn.Items.Add(Translate(new RibbonMenuItem() { Command = Window.ExportAllRoutesCommand },
                 HeaderedItemsControl.HeaderProperty, "c_export_all_routes", "t_export_all_routes"));
             btn.Items.Add(Translate(new RibbonMenuItem() { Command = Command, ImageSource = Image(Icon) },
                 HeaderedItemsControl.HeaderProperty, "c_export_sel_routes", "t_export_sel_routes"));
-            btn.Items.Add(Translate(new RibbonMenuItem() { Command = RoutesManagerWindow.ExportSelectedRoutesToGPSCommand, ImageSource = Image("/RoutingPlugin;component/icons/export-routeGps16.png") },
+            btn.Items.Add(Translate(new RibbonMenuItem() { Command = Window.ExportSelectedRoutesToGPSCommand, ImageSource = Image("/RoutingPlugin;component/icons/export-routeGps16.png") },
                 HeaderedItemsControl.HeaderProperty, "c_export_route_to_gps", "t_export_route_to_gps"));
             return btn;
         }
