@@ -169,6 +169,13 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
                 if (RoutesViewModel != null)
                     RoutesViewModel = null;
 
+                // The model outlives the window, so its handlers are taken off here.
+                if (_routingModel != null)
+                {
+                    _routingModel.PropertyChanged -= routingModel_PropertyChanged;
+                    _routingModel.HandledPois.CollectionChanged -= routingModel_HandledPois_CollectionChanged;
+                }
+
                 if (_mapView != null)
                 {
                     // Without this, the context menu entry would stay on the map and keep invoking
@@ -964,7 +971,7 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 
         public void ShowWindow()
         {
-            _controlManager.ChangeWindowVisibility(this, false);
+            _controlManager.ChangeWindowVisibility(this, true);
         }
 
         #endregion

@@ -201,6 +201,7 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 		{
 			if (disposing)
 			{
+				Theme.ThemeChanged -= Theme_ThemeChanged;
 				if (_routingModel != null)
 					_routingModel.PropertyChanged -= routingModelPropertyChangedHandler;
 
@@ -403,8 +404,8 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 
 		void routingModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
-			// The -= before += keeps a re-raised notification for the same collection from
-			// subscribing twice.
+			// The -= before += keeps a re-raised notification for the same collection, or for a
+			// new one that holds the same routes, from subscribing twice.
 			if (e.PropertyName == "HandledRoutes")
 			{
 				if (_routingModel.HandledRoutes == null)
@@ -414,6 +415,7 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 				_routingModel.HandledRoutes.CollectionChanged += handledRoutesCollectionChangedHandler;
 				foreach (Route route in _routingModel.HandledRoutes)
 				{
+					route.PropertyChanged -= routePropertyChangedHandler;
 					route.PropertyChanged += routePropertyChangedHandler;
 				}
 			}
@@ -1510,6 +1512,8 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 				direction = TrackRouteDirection.Forward; // This is hardcoded behavior when extending empty route
 
 			StartTrackRoute(route, direction);
+			if (rWpt == null)
+				return; // the first click on the map places the red line
 			TPointShape wpt = new TPointShape(rWpt.Waypoint.X, rWpt.Waypoint.Y, rWpt.Waypoint.SRS).Project(_mapView.MapSRS);
 			_redLine.X1 = wpt.X;
 			_redLine.Y1 = wpt.Y;
