@@ -406,8 +406,8 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
             {
                 if (_centerAtSelectedPoiCommand == null)
                     _centerAtSelectedPoiCommand = new RelayCommand(
-                        param => CenterAtPoi((Waypoint)_routingModel.CurrentPoi),
-                        param => ((Waypoint)_routingModel.CurrentPoi) != null
+                        param => CenterAtPoi(_routingModel.CurrentPoi),
+                        param => _routingModel.CurrentPoi != null
                         );
                 return _centerAtSelectedPoiCommand;
             }

@@ -163,7 +163,7 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 			SetBinding(TitleProperty, new Binding("Value") { Source = new TranslationData("routes_title", typeof(TH)) });
 
 			DataContext = this;
-			Theme.ThemeChanged += new EventHandler<ThemeChangedEventArgs>(Theme_ThemeChanged);
+			Theme.ThemeChanged += Theme_ThemeChanged;
 
 			// One delegate instance is kept for each handler and used for every subscribe and
 			// unsubscribe.
@@ -1754,15 +1754,13 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 
 				if (count > 1)
 				{
-					string message = Localization.Localise("c_remove_sel_route_message");
-					// The selected items are copied first because each removal changes
-					// HandledRoutes and with it the grid's SelectedItems, which must not be
-					// enumerated while it changes. One confirmation covers all of them, so each
-					// removal runs silently.
-					string caption = GeneralProperties.Instance.MainWindowTitle;
-					MessageBoxResult result = MessageBox.Show(message, caption, MessageBoxButton.YesNo);
-					if (result == MessageBoxResult.Yes)
+					if (MessageBox.Show(Localization.Localise("c_remove_sel_route_message"), GeneralProperties.Instance.MainWindowTitle,
+						MessageBoxButton.YesNo) == MessageBoxResult.Yes)
 					{
+						// The selected items are copied first because each removal changes
+						// HandledRoutes and with it the grid's SelectedItems, which must not be
+						// enumerated while it changes. One confirmation covers all of them, so each
+						// removal runs silently.
 						List<Route> handledRoutes = new List<Route>();
 						foreach (Route route2 in dataGrid.SelectedItems)
 						{
@@ -2434,8 +2432,7 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 		/// </summary>
 		public FrameworkElement AddRouteWaypointElement(RouteWaypoint rWaypoint, Panel mapCanvas, bool isDragEnabled = true)
 		{
-			var elem = AddWaypointElement(rWaypoint.Waypoint, rWaypoint, mapCanvas, PoiViewModel, this, isDragEnabled);
-			return elem;
+			return AddWaypointElement(rWaypoint.Waypoint, rWaypoint, mapCanvas, PoiViewModel, this, isDragEnabled);
 		}
 
 		public FrameworkElement AddWaypointElement(Waypoint waypoint, RouteWaypoint routeWaypoint,
@@ -2966,15 +2963,13 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 		{
 			// Selection in the route detail grid is mirrored to the waypoints' IsSelected, which
 			// their markers are bound to.
-			foreach (object o in e.RemovedItems)
+			foreach (RouteWaypoint rw in e.RemovedItems)
 			{
-				RouteWaypoint rw = (RouteWaypoint)o;
 				if (rw.Waypoint != null)
 					rw.Waypoint.IsSelected = false;
 			}
-			foreach (object o in e.AddedItems)
+			foreach (RouteWaypoint rw in e.AddedItems)
 			{
-				RouteWaypoint rw = (RouteWaypoint)o;
 				if (rw.Waypoint != null)
 					rw.Waypoint.IsSelected = true;
 			}
@@ -2987,11 +2982,10 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 		/// <returns></returns>
 		private static RectangleShape GetRouteBoundingBox(Route route)
 		{
-			double west = double.NaN;
-			double minX = west;
-			double minY = west;
-			double maxX = west;
-			double maxY = west;
+			double minX = double.NaN;
+			double minY = double.NaN;
+			double maxX = double.NaN;
+			double maxY = double.NaN;
 			foreach (Waypoint wpt in route.Waypoints)
 			{
 				// NaN in maxY marks that no waypoint has been seen yet, so the first one seeds all
@@ -3116,7 +3110,7 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 					Filter = "HTML file|*.html"
 				};
 
-				bool? openDlg = sfd.ShowDialog();
+				sfd.ShowDialog();
 
 				// A cancelled dialog leaves FileName empty, so nothing is written.
 				if (!string.IsNullOrEmpty(sfd.FileName))
