@@ -1761,16 +1761,16 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 						// HandledRoutes and with it the grid's SelectedItems, which must not be
 						// enumerated while it changes. One confirmation covers all of them, so each
 						// removal runs silently.
-						List<Route> handledRoutes = new List<Route>();
-						foreach (Route route2 in dataGrid.SelectedItems)
+						List<Route> selectedRoutes = new List<Route>();
+						foreach (Route selRoute in dataGrid.SelectedItems)
 						{
-							handledRoutes.Add(route2);
+							selectedRoutes.Add(selRoute);
 						}
-						foreach (Route route2 in handledRoutes)
+						foreach (Route selRoute in selectedRoutes)
 						{
-							RemoveRoute(route2, true);
+							RemoveRoute(selRoute, true);
 						}
-						handledRoutes.Clear();
+						selectedRoutes.Clear();
 					}
 				}
 				else
@@ -2724,13 +2724,13 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 			});
 			wptElem.ContextMenu.Items.Add(subMenu);
 
-			var seper = new Separator();
-			seper.SetBinding(MenuItem.VisibilityProperty, new Binding("IsPoi")
+			var separator = new Separator();
+			separator.SetBinding(MenuItem.VisibilityProperty, new Binding("IsPoi")
 			{
 				Source = waypoint,
 				Converter = new Telerik.Windows.Controls.BooleanToVisibilityConverter()
 			});
-			wptElem.ContextMenu.Items.Add(seper);
+			wptElem.ContextMenu.Items.Add(separator);
 
 
 			subMenu = new MenuItem()
@@ -2976,7 +2976,7 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
 		}
 
 		/// <summary>
-		/// Computes route rectangle with some margin
+		/// Computes the rectangle that bounds the route's waypoints
 		/// </summary>
 		/// <param name="route"></param>
 		/// <returns></returns>
