@@ -146,22 +146,19 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
             DisposeImpl(false);
         }
 
-        //
-        // Summary:
-        //     Releases all resources used by this window.
+        /// <summary>
+        /// Releases all resources used by this window.
+        /// </summary>
         public void Dispose()
         {
             DisposeImpl(true);
             GC.SuppressFinalize(this);
         }
 
-        //
-        // Summary:
-        //     Releases the resources used by this window.
-        //
-        // Parameters:
-        //   disposing:
-        //     true to release the managed resources as well.
+        /// <summary>
+        /// Releases the resources used by this window.
+        /// </summary>
+        /// <param name="disposing">true to release the managed resources as well.</param>
         protected virtual void Dispose(bool disposing)
         {
             if (disposing)
@@ -193,13 +190,10 @@ namespace WELNEVEL.NAVIS.Plugins.RoutingPlugin
             disposed = true;
         }
 
-        //
-        // Summary:
-        //     Implementation for disposing of the resources.
-        //
-        // Parameters:
-        //   disposing:
-        //     Indicates whether disposing should occur.
+        /// <summary>
+        /// Implementation for disposing of the resources.
+        /// </summary>
+        /// <param name="disposing">Indicates whether disposing should occur.</param>
         private void DisposeImpl(bool disposing)
         {
             // This guard keeps Dispose(bool) from running more than once, for example when Dispose
